@@ -46,7 +46,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                 //Backup target file because we will modify it later. Note that if user supplies same input and output path, input sequence in ProcessModel/property loaded data is modified.
                 MiscHelper.BackupFile(mPluginOptions.Path);
 
-                ExcelReader reader = new ExcelReader(mPropertyLoaderContext, mSequenceFileLoader, null, mPluginOptions, append:true);
+                ExcelReader reader = new ExcelReader(mPropertyLoaderContext, mSequenceFileLoader, null, mPluginOptions, readOnlyComments: true);
                 reader.Import();
             }
 

@@ -134,12 +134,12 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                         cellValue = ExcelPluginHelper.UnescapeCellValue(cellValue);
                         lineData.Add(cellValue);
                     }
-                    propertyLoaderFileDataInterpretor.InterpretLine(lineData, mLineNo);
                     // Take the line number from the row index when it is present, otherwise count the rows
                     if (r.RowIndex != null)
                         mLineNo = (int)r.RowIndex.Value;
                     else
                         ++mLineNo;
+                    propertyLoaderFileDataInterpretor.InterpretLine(lineData, mLineNo);
                 }
 
                 propertyLoaderFileDataInterpretor.ProcessEndOfSource();
