@@ -158,12 +158,12 @@ namespace DradeDex.Tests
             string path = Path.Combine(mDir, "beside.xlsx");
             WriteWorkbook(path, ("ByAlias", new[] { new[] { "Alias", "Value" }, new[] { "LimitAlias", "0x10" } }));
             SequenceFileLoader exported = Loader("Main\tLocals\tLimit\tNumber\t2.5\tLimitAlias", "Main\tLocals\tOn\tBoolean\tFalse", "Main\tLocals\tText\tString\t");
-            exported.Properties[2].Value = "a\nb";
+            exported.Properties[2].Value = "a\nb\\r";
             Export(exported, path, "ByName", 1 + 2);
 
             SequenceFileLoader loader = Loader("Main\tLocals\tLimit\tNumber\t0\tLimitAlias", "Main\tLocals\tOn\tBoolean\tTrue", "Main\tLocals\tText\tString\tx");
             Import(Operation.Import, loader, "beside.xlsx", "ByName");
-            Assert.Equal(new[] { "2.5", "False", "a\nb" }, loader.Properties.Select(p => p.Value));
+            Assert.Equal(new[] { "2.5", "False", "a\nb\\r" }, loader.Properties.Select(p => p.Value));
 
             Import(Operation.Import, loader, "beside.xlsx", "ByAlias");
             Assert.Equal("0x10", loader.Properties[0].Value);

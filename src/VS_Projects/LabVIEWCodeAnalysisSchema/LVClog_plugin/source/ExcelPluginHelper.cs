@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using NationalInstruments.TestStand.PropertyLoader.Utility;
 using System.IO;
+using System.Text.RegularExpressions;
 
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
@@ -75,13 +76,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
 
         /// <summary>
         /// Opposite of EscapeCellValue
-        /// Unescape escape characters - important to do "\\" last in case of "\\r" and want a "\r" and not actually our control character
+        /// Unescape escape characters in one pass from the left, so that an escaped backslash followed by an "r" gives a backslash and an "r" and not our control character
         /// </summary>
         internal static string UnescapeCellValue(string cellValue)
         {
-            cellValue = cellValue.Replace("\\r", "\r");
-            cellValue = cellValue.Replace("\\n", "\n");
-            cellValue = cellValue.Replace("\\\\", "\\");
+            cellValue = Regex.Replace(cellValue, @"\\([\\rn])", m => m.Value == "\\r" ? "\r" : m.Value == "\\n" ? "\n" : "\\");
             return cellValue;
         }
     }
