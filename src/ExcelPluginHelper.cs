@@ -38,8 +38,8 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                     // Get the worksheet names from the file
                     using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(tempPath, false))
                     {
-                        WorkbookPart worksheetPart = spreadsheetDocument.WorkbookPart;
-                        foreach (Sheet sheet in worksheetPart.Workbook.Sheets)
+                        WorkbookPart workbookPart = spreadsheetDocument.WorkbookPart;
+                        foreach (Sheet sheet in workbookPart.Workbook.Sheets)
                         {
                             worksheets.Add(sheet.Name);
                         }

@@ -45,11 +45,11 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                                                         ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "LINE_NO_DESCRIPTION", Convert.ToString(mLineNo, System.Globalization.CultureInfo.CurrentCulture));
                 string errorDescription = ErrorStringHelper.GetErrorDescription(mPropertyLoaderContext.Engine, "ERROR_DESCRIPTION", exception.Message);
 
-                string filePath = fileDescription + Environment.NewLine
-                                  + lineDescription + Environment.NewLine
-                                  + errorDescription;
+                string errorMessage = fileDescription + Environment.NewLine
+                                      + lineDescription + Environment.NewLine
+                                      + errorDescription;
 
-                throw new InvalidDataException(filePath);
+                throw new InvalidDataException(errorMessage);
             }
 
 
@@ -64,7 +64,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
             {
                 string foundFilePath;
                 bool searchWasSuccessfull;
-                searchWasSuccessfull = mPropertyLoaderContext.Engine.FindFile(mPluginOptions.Path, out foundFilePath, out searchWasSuccessfull, FindFilePromptOptions.FindFilePromptOptions_PromptNever,
+                searchWasSuccessfull = mPropertyLoaderContext.Engine.FindFile(mPluginOptions.Path, out foundFilePath, out bool userCancelled, FindFilePromptOptions.FindFilePromptOptions_PromptNever,
                                                                          FindFileSearchListOptions.FindFileSearchListOptions_SearchSequenceFileDir, false
                                                                          , mPropertyLoaderContext.SequenceContext.SequenceFile);
                 if (searchWasSuccessfull)
@@ -83,14 +83,14 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
             using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(filePath, false))
             {
                 //Get the worksheet data 
-                WorkbookPart worksheetPart = spreadsheetDocument.WorkbookPart;
+                WorkbookPart workbookPart = spreadsheetDocument.WorkbookPart;
 
-                Sheet plSheet = worksheetPart.Workbook.Descendants<Sheet>().Where((s) => s.Name == mPluginOptions.Worksheet).FirstOrDefault();
+                Sheet plSheet = workbookPart.Workbook.Descendants<Sheet>().Where((s) => s.Name == mPluginOptions.Worksheet).FirstOrDefault();
                 WorksheetPart plWorksheetPart = null;
                 Worksheet worksheet = null;
                 if (plSheet != null)
                 {
-                    plWorksheetPart = (WorksheetPart)worksheetPart.GetPartById(plSheet.Id);
+                    plWorksheetPart = (WorksheetPart)workbookPart.GetPartById(plSheet.Id);
                     if (plWorksheetPart != null)
                     {
                         worksheet = plWorksheetPart.Worksheet;
@@ -129,7 +129,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                                 lineData.Add("");
                             }
                         }
-                        var cellValue = GetCellValue(c, worksheetPart);
+                        var cellValue = GetCellValue(c, workbookPart);
                         // Unescape the string we take from the file.
                         cellValue = ExcelPluginHelper.UnescapeCellValue(cellValue);
                         lineData.Add(cellValue);

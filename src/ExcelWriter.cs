@@ -62,52 +62,52 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                 CreateWorkbook(mPluginOptions.Path, mPluginOptions.Worksheet);
             }
 
-            using (SpreadsheetDocument excelGivenInputSequence = SpreadsheetDocument.Open(mPluginOptions.Path, true))
+            using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(mPluginOptions.Path, true))
             {
-                //working with excel input sequence
-                WorkbookPart workbookPart = excelGivenInputSequence.WorkbookPart;
-                Sheets sheetsInGivenExcel = excelGivenInputSequence.WorkbookPart.Workbook.GetFirstChild<Sheets>();
-                Sheet sheetExistInExcelExportPage = workbookPart.Workbook.Descendants<Sheet>().Where(s => s.Name == mPluginOptions.Worksheet).FirstOrDefault();
+                //working with the excel file
+                WorkbookPart workbookPart = spreadsheetDocument.WorkbookPart;
+                Sheets sheets = spreadsheetDocument.WorkbookPart.Workbook.GetFirstChild<Sheets>();
+                Sheet sheet = workbookPart.Workbook.Descendants<Sheet>().Where(s => s.Name == mPluginOptions.Worksheet).FirstOrDefault();
 
                 //delete existing sheet if any, add new sheet/worksheet
-                if (sheetExistInExcelExportPage != null)
+                if (sheet != null)
                 {
-                    workbookPart.Workbook.Sheets.RemoveChild(sheetExistInExcelExportPage);
-                    sheetExistInExcelExportPage = null;
+                    workbookPart.Workbook.Sheets.RemoveChild(sheet);
+                    sheet = null;
                 }
 
-                WorksheetPart worksheetPart = excelGivenInputSequence.WorkbookPart.AddNewPart<WorksheetPart>();
+                WorksheetPart worksheetPart = spreadsheetDocument.WorkbookPart.AddNewPart<WorksheetPart>();
                 worksheetPart.Worksheet = new Worksheet(new SheetData());
 
                 // Get a unique ID for the new sheet.
-                string relationshipIdForPreviousPart = excelGivenInputSequence.WorkbookPart.GetIdOfPart(worksheetPart);
+                string relationshipId = spreadsheetDocument.WorkbookPart.GetIdOfPart(worksheetPart);
 
                 uint sheetId = 1;
-                if (sheetsInGivenExcel.Elements<Sheet>().Count() > 0)
+                if (sheets.Elements<Sheet>().Count() > 0)
                 {
-                    sheetId = sheetsInGivenExcel.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1;
+                    sheetId = sheets.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1;
                 }
 
 
                 string sheetName = mPluginOptions.Worksheet;
 
                 //Create excel sheet
-                sheetExistInExcelExportPage = new Sheet() { Id = relationshipIdForPreviousPart, SheetId = sheetId, Name = sheetName };
-                sheetsInGivenExcel.Append(sheetExistInExcelExportPage);
+                sheet = new Sheet() { Id = relationshipId, SheetId = sheetId, Name = sheetName };
+                sheets.Append(sheet);
 
                 // Get the sheetPart inserted just now
-                WorksheetPart justInsertedSheetPart = (WorksheetPart)(workbookPart.GetPartById(sheetExistInExcelExportPage.Id));
+                WorksheetPart justInsertedSheetPart = (WorksheetPart)(workbookPart.GetPartById(sheet.Id));
 
                 //creating sharedStringPart as we need to save string in between.
                 Worksheet worksheet = justInsertedSheetPart.Worksheet;
                 SharedStringTablePart shareStringPart;
-                if (excelGivenInputSequence.WorkbookPart.GetPartsOfType<SharedStringTablePart>().Count() > 0)
+                if (spreadsheetDocument.WorkbookPart.GetPartsOfType<SharedStringTablePart>().Count() > 0)
                 {
-                    shareStringPart = excelGivenInputSequence.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First();
+                    shareStringPart = spreadsheetDocument.WorkbookPart.GetPartsOfType<SharedStringTablePart>().First();
                 }
                 else
                 {
-                    shareStringPart = excelGivenInputSequence.WorkbookPart.AddNewPart<SharedStringTablePart>();
+                    shareStringPart = spreadsheetDocument.WorkbookPart.AddNewPart<SharedStringTablePart>();
                 }
 
                 //insert value in each cell of each row
@@ -163,12 +163,12 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                     break;
 
                 case CellDataType.Boolean:
-                    string csvBool = "0";
+                    string booleanCellValue = "0";
                     if (cellData.CellValue.StringEqualsIgnoreCase("true"))
                     {
-                        csvBool = "1";
+                        booleanCellValue = "1";
                     }
-                    cell.CellValue = new CellValue(csvBool);
+                    cell.CellValue = new CellValue(booleanCellValue);
                     cell.DataType = new EnumValue<CellValues>(CellValues.Boolean);
                     break;
 
