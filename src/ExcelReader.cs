@@ -77,7 +77,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                 throw new FileNotFoundException(fileDoesNotExistException);
             }
 
-            MiscHelper.ValidateFileExtension(mPropertyLoaderContext.Engine, filePath, ".xlsx");
+            MiscHelper.ValidateFileExtension(mPropertyLoaderContext.Engine, filePath, ExcelPluginConstants.FileExtension);
 
             // Open the spreadsheet in readonly mode
             using (SpreadsheetDocument spreadsheetDocument = SpreadsheetDocument.Open(filePath, false))
@@ -178,11 +178,10 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
 
         private static int GetColumnIndexOfCell(Cell cell)
         {
-            string columnReference = Regex.Replace(cell.CellReference.Value, "[0-9]*", ""); //remove row reference
+            string columnReference = Regex.Replace(cell.CellReference.Value, ExcelPluginConstants.NumbersRegex, ""); //remove row reference
 
             // CellReference is now something like B, AA, BCZ, just need to convert this to a number
-            int result = columnReference.Aggregate(0, (s, c) => s * 26 + c - 65 + 1);
-            return result;
+            return columnReference.Aggregate(0, (s, c) => s * 26 + c - 65 + 1);
         }
 
         private PropertyLoaderContext mPropertyLoaderContext;                   // The PropertyLoaderContext.

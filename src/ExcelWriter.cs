@@ -73,7 +73,6 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                 if (sheet != null)
                 {
                     workbookPart.Workbook.Sheets.RemoveChild(sheet);
-                    sheet = null;
                 }
 
                 WorksheetPart worksheetPart = spreadsheetDocument.WorkbookPart.AddNewPart<WorksheetPart>();
@@ -88,18 +87,14 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                     sheetId = sheets.Elements<Sheet>().Select(s => s.SheetId.Value).Max() + 1;
                 }
 
-
-                string sheetName = mPluginOptions.Worksheet;
-
                 //Create excel sheet
-                sheet = new Sheet() { Id = relationshipId, SheetId = sheetId, Name = sheetName };
+                sheet = new Sheet() { Id = relationshipId, SheetId = sheetId, Name = mPluginOptions.Worksheet };
                 sheets.Append(sheet);
 
                 // Get the sheetPart inserted just now
-                WorksheetPart justInsertedSheetPart = (WorksheetPart)(workbookPart.GetPartById(sheet.Id));
+                WorksheetPart justInsertedSheetPart = (WorksheetPart)workbookPart.GetPartById(sheet.Id);
 
                 //creating sharedStringPart as we need to save string in between.
-                Worksheet worksheet = justInsertedSheetPart.Worksheet;
                 SharedStringTablePart shareStringPart;
                 if (spreadsheetDocument.WorkbookPart.GetPartsOfType<SharedStringTablePart>().Count() > 0)
                 {
@@ -118,8 +113,7 @@ namespace NationalInstruments.TestStand.PropertyLoader.DradeDex
                     Row rowToInsertInExcel = new Row();
                     rowToInsertInExcel.RowIndex = index;
 
-                    int numberOfCellsInCurrentRow = rowData.Count;
-                    for (int cellIndex = 0; cellIndex < numberOfCellsInCurrentRow; cellIndex++)
+                    for (int cellIndex = 0; cellIndex < rowData.Count; cellIndex++)
                     {
                         Cell cell = CreateCell(rowData[cellIndex], shareStringPart);
                         rowToInsertInExcel.AppendChild(cell);
